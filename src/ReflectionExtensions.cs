@@ -9,7 +9,7 @@ namespace SuppressorInBazaar
     /// Reflection accessors for private game fields. Field names are resolved at runtime, so a
     /// renamed field leaves GetFieldValue returning null, and value-type getters throw on the cast.
     /// </summary>
-    public static class ReflectionExtensions
+    public static partial class ReflectionExtensions
     {
         // 对应 RoR2.VoidSuppressorBehavior 类
         private const string FIELD_NEXT_ITEMS_TO_SUPPRESS = "nextItemsToSuppress";
