@@ -1083,6 +1083,7 @@ public class SuppressorInBazaar : BaseUnityPlugin
                         if (list.Count > 0)
                         {
                             // Convert based off quality mod.
+                            list = new List<PickupIndex>(list);
                             for (int k = 0; k < list.Count; k++)
                             {
                                 list[k] = QualityModCompat.GetPickupIndexOfQuality(list[k], qualityTier);

@@ -27,4 +27,17 @@ public class JobTests
         Assert.Equal("4", Plugin.amountOfSuppressors.Value);
         Assert.Equal(4, game.Enter("bazaar").Count);
     }
+
+    [Fact]
+    public void QualityPlugin_GroupsKeepTheQualityAskedAboutAndTheRunsListStays()
+    {
+        using var game = new Game(qualities: true);
+        var whites = Run.instance.availableTier1DropList.ToList();
+        var rare = QualityCatalog.GetPickupIndexOfQuality(whites[0], QualityTier.Rare);
+
+        var group = PickupTransmutationManager.GetAvailableGroupFromPickupIndex(rare);
+
+        Assert.Equal(whites.Select(w => QualityCatalog.GetPickupIndexOfQuality(w, QualityTier.Rare)), group);
+        Assert.Equal(whites, Run.instance.availableTier1DropList);
+    }
 }
