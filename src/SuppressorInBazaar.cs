@@ -854,7 +854,8 @@ public class SuppressorInBazaar : BaseUnityPlugin
         // Slots still to fill: items per purchase minus items left in the queue after the cleanup
         // above. For example, 3 per purchase with 1 item surviving means 2 new items are drawn.
         var suppressCountBasedOffOldLogic = self.GetItemsSuppressedPerPurchase() - nextItemsToSuppress.Count;
-        if (suppressCountBasedOffOldLogic > 0)
+        // Past the last stage nothing is drawn, so the empty offer below closes the station.
+        if (suppressCountBasedOffOldLogic > 0 && self.GetPurchaseCount() < self.GetMaxPurchaseCount())
         {
             // Applies when staged mode is off; staged mode overrides this below with the sequence
             // length.
