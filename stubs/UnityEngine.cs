@@ -24,7 +24,7 @@ namespace UnityEngine
                 var copy = new GameObject(source.name) { activeSelf = source.activeSelf };
                 foreach (var component in source.components.Where(c => !(c is Transform)))
                 {
-                    copy.Attach(component.CloneFor(copy));
+                    copy.Attach(component.Clone());
                 }
                 copy.transform.position = source.transform.position;
                 copy.transform.rotation = source.transform.rotation;
@@ -112,7 +112,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
 
-        internal virtual Component CloneFor(GameObject owner) => (Component)MemberwiseClone();
+        internal virtual Component Clone() => (Component)MemberwiseClone();
 
         // Runs an engine message (Awake, OnDestroy) the way the engine finds it: by name, at any access.
         internal void Call(string message)
@@ -170,9 +170,9 @@ namespace UnityEngine
 
         public bool GetBool(string name) => bools.TryGetValue(name, out bool value) && value;
 
-        internal override Component CloneFor(GameObject owner)
+        internal override Component Clone()
         {
-            var copy = (Animator)base.CloneFor(owner);
+            var copy = (Animator)base.Clone();
             copy.bools = new Dictionary<string, bool>(bools);
             return copy;
         }
