@@ -361,6 +361,7 @@ public class SuppressorInBazaar : BaseUnityPlugin
 
         // Recycler Bug Fix Removals
         On.RoR2.PickupTransmutationManager.GetAvailableGroupFromPickupIndex -= PickupTransmutationManager_GetAvailableGroupFromPickupIndex;
+        On.RoR2.Items.SuppressedItemManager.SuppressItem -= SuppressedItemManager_SuppressItem;
     }
 
 

@@ -29,8 +29,6 @@ public sealed class Game : IDisposable
     public Game(Dictionary<string, string> settings = null, bool qualities = false)
     {
         DestroyAll();
-        // Hooks a destroyed plugin left behind would answer for this one.
-        typeof(On.RoR2.Items.SuppressedItemManager).GetField("SuppressItem", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         Chainloader.PluginInfos.Clear();
         typeof(Plugin.QualityModCompat).GetField("_enabled", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         NetworkServer.active = true;

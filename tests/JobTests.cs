@@ -150,5 +150,8 @@ public class JobTests
         game.Unload();
 
         Assert.Empty(game.Enter("bazaar"));
+        var tier1 = Run.instance.allAvailableTierDroplists[ItemTier.Tier1];
+        SuppressedItemManager.SuppressItem(Run.instance.availableTier1DropList[0].itemIndex, RoR2Content.Items.ScrapWhite.itemIndex);
+        Assert.Same(tier1, Run.instance.allAvailableTierDroplists[ItemTier.Tier1]);
     }
 }
