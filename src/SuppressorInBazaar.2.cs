@@ -164,6 +164,7 @@ namespace SuppressorInBazaar
             On.RoR2.VoidSuppressorBehavior.RefreshItems -= VoidSuppressorBehavior_RefreshItems;
 
             On.RoR2.PickupTransmutationManager.GetAvailableGroupFromPickupIndex -= PickupTransmutationManager_GetAvailableGroupFromPickupIndex;
+            On.RoR2.Items.SuppressedItemManager.SuppressItem -= SuppressedItemManager_SuppressItem;
         }
 
         public GameObject suppressorPrefab;
@@ -324,15 +325,15 @@ namespace SuppressorInBazaar
         /// <summary>
         /// Prices the next banish. With a negative Cost Increase, the per-tier costs are used,
         /// keyed on the current transform (scrap) item's tier. Otherwise the price grows linearly
-        /// with the purchase count.
+        /// with the purchase count. With coin changes off, prices are left as they are.
         /// </summary>
         private void SetBehaviourPrices(RoR2.VoidSuppressorBehavior self)
         {
             if (suppressorCostIncrease.Value < 0 && applyCoinChanges.Value == true)
             {
                 // The tier is read from the transform item set in RefreshItems, so this must run
-                // after items were refreshed.
-                switch (ItemCatalog.GetItemDef(self.GetTransformItemIndex()).tier)
+                // after items were refreshed; with none set, no price is set.
+                switch (ItemCatalog.GetItemDef(self.GetTransformItemIndex())?.tier)
                 {
                     case RoR2.ItemTier.Tier1:
                         self.gameObject.GetComponent<PurchaseInteraction>().cost = suppressorCostWhite.Value;
@@ -374,7 +375,7 @@ namespace SuppressorInBazaar
                 }
 
             }
-            else
+            else if (applyCoinChanges.Value == true)
             {
                 int newPrice = 0;
                 int priceInc = suppressorCostIncrease.Value;
@@ -624,10 +625,11 @@ namespace SuppressorInBazaar
                 if (stagedSuppressors.Value == true)
                 {
                     var stages = GetStagedSequence();
-                    // Indexing by purchase count assumes it is below the sequence length; the max
-                    // purchase count set just after keeps normal use in range. The sequence is
-                    // rebuilt on each call, so bracket tiers are rerolled each refresh.
-                    switch (stages[self.GetPurchaseCount()])
+                    // The stage is indexed by purchase count; the max purchase count set just
+                    // after keeps normal use below the sequence length. The sequence is
+                    // rebuilt on each call, so bracket tiers are rerolled each refresh. A step past
+                    // the sequence's end, as with no valid letters, draws nothing.
+                    switch (self.GetPurchaseCount() < stages.Count ? stages[self.GetPurchaseCount()] : RoR2.ItemTier.NoTier)
                     {
                         case RoR2.ItemTier.Tier1:
                             tier = 0;
@@ -637,6 +639,9 @@ namespace SuppressorInBazaar
                             break;
                         case RoR2.ItemTier.Tier3:
                             tier = 2;
+                            break;
+                        default:
+                            tier = -1;
                             break;
                     }
                     self.SetMaxPurchaseCount(stages.Count);

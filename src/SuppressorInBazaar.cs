@@ -531,13 +531,14 @@ public class SuppressorInBazaar : BaseUnityPlugin
 
     private void SetBehaviourPrices(VoidSuppressorBehavior self)
     {
-        // Per-tier prices need both Cost Increase below zero and coin changes on. Any other
-        // combination falls to the flat formula below.
+        // Per-tier prices need both Cost Increase below zero and coin changes on; with coin
+        // changes on, a Cost Increase of zero or more uses the flat formula below. With coin
+        // changes off, prices are left as they are.
         if (suppressorCostIncrease.Value < 0 && applyCoinChanges.Value)
         {
             // The tier comes from the transform item chosen during the last refresh, not from the
-            // offered items directly.
-            switch (ItemCatalog.GetItemDef(self.GetTransformItemIndex()).tier)
+            // offered items directly; with none chosen, no price is set.
+            switch (ItemCatalog.GetItemDef(self.GetTransformItemIndex())?.tier)
             {
                 case ItemTier.Tier1:
                     self.gameObject.GetComponent<PurchaseInteraction>().cost = suppressorCostWhite.Value;
@@ -585,7 +586,7 @@ public class SuppressorInBazaar : BaseUnityPlugin
                     break;
             }
         }
-        else
+        else if (applyCoinChanges.Value)
         {
             // Flat formula: the increase times the purchase count, plus one extra step if the
             // opening counts. For example, increase 1, opening counted, purchase count 2 gives 1 +
@@ -603,8 +604,8 @@ public class SuppressorInBazaar : BaseUnityPlugin
 
             self.gameObject.GetComponent<PurchaseInteraction>().cost = output;
 
-            // A zero or negative result, such as increase -1 with coin changes off, makes the
-            // station free instead of charging a negative cost.
+            // A zero result, such as increase 0 or the opening not counted, makes the station free
+            // instead of charging nothing of a coin.
             if (output > 0)
             {
                 self.gameObject.GetComponent<PurchaseInteraction>().costType = GetConfigCostType();
@@ -874,8 +875,9 @@ public class SuppressorInBazaar : BaseUnityPlugin
                 // each time. The tier for a step is decided only when that step's items are drawn.
                 var sequence = GetStagedSequence();
 
-                // Set tier to replace w/ Scrap.
-                switch (sequence[self.GetPurchaseCount()])
+                // Set tier to replace w/ Scrap. A step past the sequence's end, as with no valid
+                // letters, draws nothing.
+                switch (self.GetPurchaseCount() < sequence.Count ? sequence[self.GetPurchaseCount()] : ItemTier.NoTier)
                 {
                     case ItemTier.Tier1:
                         chooseTier = 0;
@@ -885,6 +887,9 @@ public class SuppressorInBazaar : BaseUnityPlugin
                         break;
                     case ItemTier.Tier3:
                         chooseTier = 2;
+                        break;
+                    default:
+                        chooseTier = -1;
                         break;
                 }
 

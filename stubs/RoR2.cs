@@ -23,6 +23,7 @@ namespace RoR2
         VoidTier1,
         VoidTier2,
         VoidTier3,
+        NoTier,
     }
 
     public class ItemDef

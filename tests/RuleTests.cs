@@ -86,8 +86,8 @@ public class RuleTests
     [InlineData("-1", "true", "true", "0", 0, CostTypeIndex.None)]
     [InlineData("1", "true", "true", "1", 1, CostTypeIndex.LunarCoin)]
     [InlineData("1", "false", "true", "1", 0, CostTypeIndex.None)]
-    [InlineData("-1", "true", "false", "1", -1, CostTypeIndex.None)]
-    public void BanishPrice_FreeAtZeroOrLessAndFlatWithTheIncrease(string increase, string countsInitial, string coinChanges, string whiteCost, int firstCost, CostTypeIndex firstType)
+    [InlineData("-1", "true", "false", "1", 1, CostTypeIndex.VoidCoin)]
+    public void BanishPrice_FreeAtZeroOrLessFlatWithTheIncreaseAndThePrefabsWithoutCoinChanges(string increase, string countsInitial, string coinChanges, string whiteCost, int firstCost, CostTypeIndex firstType)
     {
         using var game = new Game(new()
         {
@@ -111,6 +111,7 @@ public class RuleTests
     [InlineData("true", "(gg)r", new[] { ItemTier.Tier2, ItemTier.Tier3 })]
     [InlineData("true", "wxr", new[] { ItemTier.Tier1, ItemTier.Tier3 })]
     [InlineData("false", "wgr", new[] { ItemTier.Tier1, ItemTier.Tier2 })]
+    [InlineData("true", "xyz", new ItemTier[0])]
     public void Sequences_BracketsPickOneUnknownLettersAddNoStageAndUnstagedCountsItemsToSuppress(string staged, string sequence, ItemTier[] stages)
     {
         using var game = new Game(new() { ["Settings/Staged Suppressors"] = staged, ["Settings/Staged Sequence"] = sequence, ["Settings/Items to Suppress"] = "2" });
