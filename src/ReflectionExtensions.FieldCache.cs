@@ -8,7 +8,7 @@ namespace SuppressorInBazaar
 {
     public static partial class ReflectionExtensions
     {
-        // Cache FieldInfo & MethodInfo
+        // Cache FieldInfo
         private static readonly ConcurrentDictionary<(Type type, string name), FieldInfo> FieldCache = new ConcurrentDictionary<(Type, string), FieldInfo>();
 
         private static FieldInfo GetFieldInfo(Type type, string name)
@@ -56,12 +56,12 @@ namespace SuppressorInBazaar
 
         // Specific Get/Set for known fields
         public static void SetNextItemsToSuppress(this VoidSuppressorBehavior self, VoidSuppressorBehavior.SyncListPickupIndex value)
-            => SetPrivateField(self, "nextItemsToSuppress", value);
+            => SetPrivateField(self, FIELD_NEXT_ITEMS_TO_SUPPRESS, value);
 
         public static void SetTransformItems(this VoidSuppressorBehavior self, bool value)
-            => SetPrivateField(self, "transformItems", value);
+            => SetPrivateField(self, FIELD_TRANSFORM_ITEMS, value);
 
         public static void SetSymbolTransform(this VoidSuppressorBehavior self, Transform value)
-            => SetPrivateField(self, "symbolTransform", value);
+            => SetPrivateField(self, FIELD_SYMBOL_TRANSFORM, value);
     }
 }

@@ -865,7 +865,7 @@ public class SuppressorInBazaar : BaseUnityPlugin
 
             List<PickupIndex> itemSelection = null;
             PickupIndex scrap = PickupIndex.none;
-            var rng = self.GetRng() as Xoroshiro128Plus;
+            var rng = self.GetRng();
             // Random tier for unstaged mode; staged mode overwrites it from the sequence.
             int chooseTier = rng.RangeInt(0, 3);
 
@@ -1034,7 +1034,7 @@ public class SuppressorInBazaar : BaseUnityPlugin
     {
         print("-4");
         // The raw group for this pickup; it still contains every item of the group.
-        PickupIndex[] array = HG.ArrayUtils.GetSafe<PickupIndex[]>(ReflectionExtensions.GetAvaliablePickupGroupMap(), pickupIndex.value);
+        PickupIndex[] array = HG.ArrayUtils.GetSafe(ReflectionExtensions.GetAvaliablePickupGroupMap(), pickupIndex.value);
         print("-3");
 
         // Get reference to pickup def and current state of quality mod in case it's not enabled/installed.
