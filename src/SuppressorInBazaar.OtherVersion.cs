@@ -464,26 +464,26 @@ namespace SuppressorInBazaar
             // altar spots to be found.
             PortalStatueBehavior[] portals = Resources.FindObjectsOfTypeAll(typeof(PortalStatueBehavior)) as PortalStatueBehavior[];
 
-            for (int num = 0; num < portals.Length; num++)
+            for (int i = 0; i < portals.Length; i++)
             {
-                if (portals[num] == null || portals[num].gameObject == null)
+                if (portals[i] == null || portals[i].gameObject == null)
                 {
                     continue;
                 }
 
-                if (portals[num].portalType != PortalStatueBehavior.PortalType.Shop)
+                if (portals[i].portalType != PortalStatueBehavior.PortalType.Shop)
                 {
                     continue;
                 }
 
                 // An active shop statue is in use; only inactive ones count as free spots unless
                 // includeActive is set.
-                if (includeActive == false && portals[num].gameObject.activeSelf == true)
+                if (includeActive == false && portals[i].gameObject.activeSelf == true)
                 {
                     continue;
                 }
 
-                gameObjects.Add(portals[num].gameObject);
+                gameObjects.Add(portals[i].gameObject);
             }
 
             return gameObjects;
@@ -509,7 +509,7 @@ namespace SuppressorInBazaar
             {
                 if (newScene.name == group.sceneName)
                 {
-                    List<SuppressorUnit> settings = group.groupSuppressors;
+                    List<SuppressorUnit> groupSuppressors = group.groupSuppressors;
 
                     // Spawns only the chosen entry, then leaves the group loop, skipping the
                     // random selection; an out-of-range index falls through to normal spawning.
@@ -517,18 +517,18 @@ namespace SuppressorInBazaar
                     {
                         int debugIndex = debugSuppressorToSpawn.Value;
 
-                        if (debugIndex >= 0 && debugIndex < settings.Count)
+                        if (debugIndex >= 0 && debugIndex < groupSuppressors.Count)
                         {
-                            var pos = settings[debugIndex];
-                            SpawnSuppressorInstance(pos);
-                            Vector3 adjustedPos = pos.position;
-                            adjustedPos.y = adjustedPos.y + pos.offsetY;
+                            var chosen = groupSuppressors[debugIndex];
+                            SpawnSuppressorInstance(chosen);
+                            Vector3 adjustedPos = chosen.position;
+                            adjustedPos.y = adjustedPos.y + chosen.offsetY;
                             Debug.Log($"[SuppressorInBazaar] Spawned debug suppressor at index {debugIndex} (position {adjustedPos}).");
                             break;
                         }
                     }
 
-                    List<int> suppressorToSpawn = GetSuppressorCountList(settings.Count, amountOfSuppressors);
+                    List<int> suppressorToSpawn = GetSuppressorCountList(groupSuppressors.Count, amountOfSuppressors);
 
                     if (suppressorToSpawn == null)
                     {
@@ -542,10 +542,10 @@ namespace SuppressorInBazaar
 
                     foreach (int i in suppressorToSpawn)
                     {
-                        if(i >= 0 && i < settings.Count)
+                        if(i >= 0 && i < groupSuppressors.Count)
                         {
-                            var pos = settings[i];
-                            SpawnSuppressorInstance(pos);
+                            var shop = groupSuppressors[i];
+                            SpawnSuppressorInstance(shop);
                         }
                         
                     }
@@ -562,14 +562,14 @@ namespace SuppressorInBazaar
                 {
                     return;
                 }
-                foreach (int num in suppressorToSpawn)
+                foreach (int i in suppressorToSpawn)
                 {
-                    if (num < 0)
+                    if (i < 0)
                     {
                         continue;
                     }
 
-                    var altar = allowedAltars[num];
+                    var altar = allowedAltars[i];
 
                     Vector3 position = altar.transform.position;
                     // Fixed downward offset so the suppressor sits at the altar's floor level.
@@ -614,10 +614,10 @@ namespace SuppressorInBazaar
                 // sequence length.
                 self.SetMaxPurchaseCount(itemsToSuppress.Value);
 
-                List<PickupIndex> list = null;
-                PickupIndex index = PickupIndex.none;
+                List<PickupIndex> itemSelection = null;
+                PickupIndex scrap = PickupIndex.none;
 
-                Xoroshiro128Plus rng = self.GetRng() as Xoroshiro128Plus ?? (self.GetRng() as Xoroshiro128Plus);
+                Xoroshiro128Plus rng = self.GetRng();
                 // The roll is always drawn, even in staged mode, where it is overwritten, so the
                 // rng stream advances the same either way.
                 int tier = rng.RangeInt(0, 3);
@@ -650,51 +650,51 @@ namespace SuppressorInBazaar
                 switch (tier)
                 {
                     case 0:
-                        list = new List<PickupIndex>(Run.instance.availableTier1DropList);
-                        ItemIndex itemIndex = RoR2Content.Items.ScrapWhite.itemIndex;
-                        index = PickupCatalog.FindPickupIndex(itemIndex);
+                        itemSelection = new List<PickupIndex>(Run.instance.availableTier1DropList);
+                        ItemIndex transformedWhite = RoR2Content.Items.ScrapWhite.itemIndex;
+                        scrap = PickupCatalog.FindPickupIndex(transformedWhite);
                         // Regular scrap of the matching tier becomes the transform target, which
                         // is what Replace Void Scrap means.
-                        self.SetTransformItemIndex(self.GetTransformItems() ? itemIndex : ItemIndex.None);
+                        self.SetTransformItemIndex(self.GetTransformItems() ? transformedWhite : ItemIndex.None);
                         break;
                     case 1:
-                        list = new List<PickupIndex>(Run.instance.availableTier2DropList);
-                        ItemIndex itemIndex2 = RoR2Content.Items.ScrapGreen.itemIndex;
-                        index = PickupCatalog.FindPickupIndex(itemIndex2);
-                        self.SetTransformItemIndex(self.GetTransformItems() ? itemIndex2 : ItemIndex.None);
+                        itemSelection = new List<PickupIndex>(Run.instance.availableTier2DropList);
+                        ItemIndex transformedGreen = RoR2Content.Items.ScrapGreen.itemIndex;
+                        scrap = PickupCatalog.FindPickupIndex(transformedGreen);
+                        self.SetTransformItemIndex(self.GetTransformItems() ? transformedGreen : ItemIndex.None);
                         break;
                     case 2:
-                        list = new List<PickupIndex>(Run.instance.availableTier3DropList);
-                        ItemIndex itemIndex3 = RoR2Content.Items.ScrapRed.itemIndex;
-                        index = PickupCatalog.FindPickupIndex(itemIndex3);
-                        self.SetTransformItemIndex(self.GetTransformItems() ? itemIndex3 : ItemIndex.None);
+                        itemSelection = new List<PickupIndex>(Run.instance.availableTier3DropList);
+                        ItemIndex transformedRed = RoR2Content.Items.ScrapRed.itemIndex;
+                        scrap = PickupCatalog.FindPickupIndex(transformedRed);
+                        self.SetTransformItemIndex(self.GetTransformItems() ? transformedRed : ItemIndex.None);
                         break;
                 }
 
-                if (list != null && list.Count > 0)
+                if (itemSelection != null && itemSelection.Count > 0)
                 {
                     // The scrap itself is removed from the candidates so scrap can never be
                     // banished.
-                    list.Remove(index);
+                    itemSelection.Remove(scrap);
 
-                    foreach (PickupIndex item2 in nextItemsToSuppress)
+                    foreach (PickupIndex suppressed in nextItemsToSuppress)
                     {
-                        list.Remove(item2);
+                        itemSelection.Remove(suppressed);
                     }
 
-                    Util.ShuffleList(list, rng);
+                    Util.ShuffleList(itemSelection, rng);
 
                     // Keeps only numToAdd shuffled entries. Example: 20 candidates with 1 needed
                     // removes 19 from index 1.
-                    int num = list.Count - numToAdd;
-                    if (num > 0)
+                    int removeItemCount = itemSelection.Count - numToAdd;
+                    if (removeItemCount > 0)
                     {
-                        list.RemoveRange(numToAdd, num);
+                        itemSelection.RemoveRange(numToAdd, removeItemCount);
                     }
 
-                    foreach (PickupIndex item3 in list)
+                    foreach (PickupIndex item in itemSelection)
                     {
-                        nextItemsToSuppress.Add(item3);
+                        nextItemsToSuppress.Add(item);
                     }
                 }
             }
@@ -712,16 +712,13 @@ namespace SuppressorInBazaar
                 }
                 else
                 {
-                    Transform transform = self.GetSymbolTransform();
-                    if (transform != null)
+                    Transform symbolTransform = self.GetSymbolTransform();
+                    if (symbolTransform != null)
                     {
-                        transform.gameObject.SetActive(false);
+                        symbolTransform.gameObject.SetActive(false);
                     }
                     self.GetPurchaseInteraction().SetAvailable(false);
-                    Animator component = self.GetAnimator();
-                    string isAvailableName = self.GetAnimatorIsAvailableName();
-
-                    component.SetBool(isAvailableName, value: false);
+                    self.GetAnimator().SetBool(self.GetAnimatorIsAvailableName(), value: false);
                 }
             }
         }
@@ -732,9 +729,7 @@ namespace SuppressorInBazaar
             // purchase, so the first banish gets priced.
             orig(self, interactor);
 
-            int pC = self.GetPurchaseCount();
-
-            if (pC == 0)
+            if (self.GetPurchaseCount() == 0)
             {
                 SetBehaviourPrices(self);
                 return;
@@ -774,12 +769,12 @@ namespace SuppressorInBazaar
 
                     if (timeUntilItemRefresh <= 0f)
                     {
-                        VoidSuppressorBehavior.SyncListPickupIndex syncListPickupIndex = self.GetNextItemsToSuppress();
+                        VoidSuppressorBehavior.SyncListPickupIndex nextItemsToSuppress = self.GetNextItemsToSuppress();
 
                         // Clearing the list forces the refresh to pick a fresh set, and prices are
                         // set after it so they follow the new transform tier.
-                        syncListPickupIndex.Clear();
-                        self.SetNextItemsToSuppress(syncListPickupIndex);
+                        nextItemsToSuppress.Clear();
+                        self.SetNextItemsToSuppress(nextItemsToSuppress);
 
                         self.InvokeRefreshItems();
 
@@ -814,15 +809,14 @@ namespace SuppressorInBazaar
             // empty.
             var source = HG.ArrayUtils.GetSafe(GetAvaliablePickupGroupMap(), pickupIndex.value);
 
-            var pickup = PickupCatalog.GetPickupDef(pickupIndex);
+            var pickupDef = PickupCatalog.GetPickupDef(pickupIndex);
 
             MonoBehaviour.print("Getting Avaliable Group From Pickup");
-            MonoBehaviour.print($"Pickup Indexed Item: {pickup?.internalName}");
+            MonoBehaviour.print($"Pickup Indexed Item: {pickupDef?.internalName}");
 
-            bool flag = qualityInstalled == true;
             ItemQualities.QualityTier? tier = null;
 
-            if (flag == true)
+            if (qualityInstalled == true)
             {
                 try
                 {
@@ -836,16 +830,14 @@ namespace SuppressorInBazaar
                 }
             }
 
-            if (pickup == null)
+            if (pickupDef == null)
             {
                 MonoBehaviour.print("Returning Default Array");
 
                 // With the quality mod present, fallback results are normalised to quality None.
-                if (flag == true)
+                if (qualityInstalled == true)
                 {
-                    var sossA = source.Length;
-
-                    for (int i = 0; i < sossA; i++)
+                    for (int i = 0; i < source.Length; i++)
                     {
                         source[i] = ItemQualities.QualityCatalog.GetPickupIndexOfQuality(source[i], ItemQualities.QualityTier.None);
                     }
@@ -859,39 +851,39 @@ namespace SuppressorInBazaar
             }
             
 
-            var availables = pickup.itemIndex != ItemIndex.None ? ItemCatalog.GetItemDef(pickup.itemIndex) : null;
-            if (availables != null)
+            var itemDef = pickupDef.itemIndex != ItemIndex.None ? ItemCatalog.GetItemDef(pickupDef.itemIndex) : null;
+            if (itemDef != null)
             {
-                List<PickupIndex> sortedPickups = null;
+                List<PickupIndex> list = null;
 
-                switch (availables.tier)
+                switch (itemDef.tier)
                 {
                     case ItemTier.Tier1:
-                        sortedPickups = Run.instance.availableTier1DropList.ToList();
+                        list = Run.instance.availableTier1DropList.ToList();
                         break;
                     case ItemTier.Tier2:
-                        sortedPickups = Run.instance.availableTier2DropList.ToList();
+                        list = Run.instance.availableTier2DropList.ToList();
                         break;
                     case ItemTier.Tier3:
-                        sortedPickups = Run.instance.availableTier3DropList.ToList();
+                        list = Run.instance.availableTier3DropList.ToList();
                         break;
                 }
 
-                if (sortedPickups != null)
+                if (list != null)
                 {
-                    if (flag == true)
+                    if (qualityInstalled == true)
                     {
-                        if (sortedPickups.Count > 0)
+                        if (list.Count > 0)
                         {
-                            for (var i = 0; i < sortedPickups.Count; i++)
+                            for (var i = 0; i < list.Count; i++)
                             {
                                 // The candidates are converted to the source pickup's quality tier
                                 // before being intersected with the original group.
-                                sortedPickups[i] = ItemQualities.QualityCatalog.GetPickupIndexOfQuality(sortedPickups[i], tier.Value);
+                                list[i] = ItemQualities.QualityCatalog.GetPickupIndexOfQuality(list[i], tier.Value);
                             }
 
-                            MonoBehaviour.print($"Returning Quality Source: {tier}{sortedPickups.Where(pickup => source.Contains(pickup)).ToArray()}");
-                            return sortedPickups.Where(pickup => source.Contains(pickup)).ToArray();
+                            MonoBehaviour.print($"Returning Quality Source: {tier}{list.Where(pickup => source.Contains(pickup)).ToArray()}");
+                            return list.Where(pickup => source.Contains(pickup)).ToArray();
                         }
                         else
                         {
@@ -900,8 +892,8 @@ namespace SuppressorInBazaar
                     }
                     else
                     {
-                        MonoBehaviour.print($"Returning Non-Quality Source: {sortedPickups.Where(pickup => source.Contains(pickup)).ToArray()}");
-                        return sortedPickups.Where(pickup => source.Contains(pickup)).ToArray();
+                        MonoBehaviour.print($"Returning Non-Quality Source: {list.Where(pickup => source.Contains(pickup)).ToArray()}");
+                        return list.Where(pickup => source.Contains(pickup)).ToArray();
                     }
                 }
                 else
@@ -911,11 +903,9 @@ namespace SuppressorInBazaar
             }
 
             MonoBehaviour.print("Returning Default Array");
-            if (flag == true)
+            if (qualityInstalled == true)
             {
-                var sossB = source.Length;
-
-                for (int i = 0; i < sossB; i++)
+                for (int i = 0; i < source.Length; i++)
                 {
                     source[i] = ItemQualities.QualityCatalog.GetPickupIndexOfQuality(source[i], ItemQualities.QualityTier.None);
                 }
